@@ -531,13 +531,13 @@ public partial class MainWindow : Window
         if (_cur is null || _cur.Frames.Count == 0) return 0;
         // Trim points are stored as frame numbers from FrameNumbers, not as indices. They are
         // resolved through IndexOfNumber on every use.
-        return _set.TrimStart is { } n ? _cur.IndexOfNumber(n, first: true) : 0;
+        return _set.TrimStart is { } n ? _cur.IndexOfNumber(n, preferAfter: true) : 0;
     }
 
     private int TrimEndIndex()
     {
         if (_cur is null || _cur.Frames.Count == 0) return 0;
-        var i = _set.TrimEnd is { } n ? _cur.IndexOfNumber(n, first: false) : _cur.Frames.Count - 1;
+        var i = _set.TrimEnd is { } n ? _cur.IndexOfNumber(n, preferAfter: false) : _cur.Frames.Count - 1;
         // The end index is never before the start, so kept is always at least 1 when frames exist.
         return Math.Max(i, TrimStartIndex());
     }

@@ -6,6 +6,13 @@ namespace TimelapseStudio.Core;
 /// </summary>
 public readonly record struct Placement(int DrawW, int DrawH, int OffX, int OffY, double Scale);
 
+/// <summary>
+/// The output frame that FrameRenderer renders into: OutW x OutH Bgr32 pixels, the framing and crop
+/// handed to <see cref="Geometry.Place"/>, and the colour of the bars that Fit leaves, for example
+/// 0xFF000000 for black. The preview uses the same layout at a smaller size.
+/// </summary>
+public sealed record FrameLayout(int OutW, int OutH, Framing Framing, double CropX, double CropY, uint BarColor);
+
 /// <summary>One aspect option. Aspect == null means "natural canvas".</summary>
 public sealed record RatioOption(string Key, string Label, double? Aspect)
 {
