@@ -27,17 +27,8 @@ public static class FfmpegManager
         if (!string.IsNullOrWhiteSpace(configured) && File.Exists(configured)) return configured;
         var dirs = new List<string> { AppSettings.AppDataDir, AppContext.BaseDirectory };
         dirs.AddRange((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries));
-        foreach (var d in dirs)
-        {
-            try
-            {
-                // A PATH entry may be quoted, or not a valid path at all; such an entry is skipped.
-                var p = Path.Combine(d.Trim('"'), ExeName);
-                if (File.Exists(p)) return p;
-            }
-            catch { }
-        }
-        return null;
+        // A Windows PATH entry may be quoted, as in "C:\Program Files\ffmpeg\bin".
+        return dirs.Select(d => Path.Combine(d.Trim('"'), ExeName)).FirstOrDefault(File.Exists);
     }
 
     /// <summary>
