@@ -447,6 +447,8 @@ public partial class MainWindow : Window
         _set.HoldSeconds = v;
         HoldBox.Text = v.ToString("0.##", CultureInfo.CurrentCulture);
         UpdateSummary();
+        // A single-frame recording can be exported only with a hold, so the Export button follows it.
+        UpdateEnabled();
         ScheduleSave();
     }
 
@@ -921,11 +923,12 @@ public partial class MainWindow : Window
     {
         if (_ffmpeg is null) { EncoderText.Text = ""; return; }
         var format = _set.Format;
+        var cpuOnly = _app.CpuOnly;
         EncoderText.Text = "Checking encoders…";
-        var enc = await Encoders.PickAsync(_ffmpeg, format, _app.CpuOnly);
-        // If the format changed while probing, this result is dropped so a slower, older probe
-        // cannot overwrite the newer text.
-        if (format == _set.Format) EncoderText.Text = "Will encode with: " + enc.Label;
+        var enc = await Encoders.PickAsync(_ffmpeg, format, cpuOnly);
+        // If the format or the encoder mode changed while probing, this result is dropped so a
+        // slower, older probe cannot overwrite the newer text.
+        if (format == _set.Format && cpuOnly == _app.CpuOnly) EncoderText.Text = "Will encode with: " + enc.Label;
     }
 
     private async void DownloadFfmpegBtn_Click(object sender, RoutedEventArgs e)
