@@ -146,9 +146,10 @@ public static class VideoExporter
             progress.Report((0.995, "Finishing video…"));
             await proc.WaitForExitAsync(ct);
         }
-        catch (OperationCanceledException)
+        catch (Exception e) when (e is not IOException)
         {
-            // On cancel the encoder is killed and the partial output is deleted.
+            // On cancel, or any other failure such as no frame being readable, the encoder is
+            // killed and the partial output is deleted. A closed pipe is handled below.
             Kill(proc);
             TryDelete(job.OutputPath);
             throw;
