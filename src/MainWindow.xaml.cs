@@ -160,7 +160,7 @@ public partial class MainWindow : Window
 
         // A folder containing recording.json is a single recording, and its parent becomes the
         // library root. Any other folder is treated as the root itself.
-        var isRec = File.Exists(Path.Combine(path, "recording.json"));
+        var isRec = File.Exists(Path.Combine(path, Recording.MetaFile));
         var root = isRec ? Path.GetDirectoryName(path) ?? path : path;
         if (!string.Equals(root, _app.RecordingsFolder, StringComparison.OrdinalIgnoreCase))
         {
@@ -487,7 +487,7 @@ public partial class MainWindow : Window
         var (ow, oh) = OutputSize();
         // The framing choice is hidden for Original, and Fit is always used.
         var framing = IsOriginal ? Framing.Fit : _set.Framing;
-        uint bars = _set.Bars == "white" ? 0xFFFF_FFFF : 0xFF00_0000;
+        uint bars = _set.Bars == "white" ? FrameRenderer.White : FrameRenderer.Black;
         return new FrameLayout(ow, oh, framing, _set.CropX, _set.CropY, bars);
     }
 
