@@ -608,8 +608,8 @@ public partial class MainWindow : Window
         // during the hold the ticks already held are added on.
         var outIdx = Math.Clamp(_index, start, end) - start + ((_index >= end) ? _holdTicks : 0);
         TimeText.Text = FormatTime(outIdx / (double)_set.Fps) + " / " + FormatTime(total / (double)_set.Fps);
-        var inOut = _index < start || _index > end ? " · outside trim" : "";
-        FrameText.Text = $"Frame {_index + 1:N0} of {_cur.Frames.Count:N0}{inOut}";
+        var outsideTrim = _index < start || _index > end ? " · outside trim" : "";
+        FrameText.Text = $"Frame {_index + 1:N0} of {_cur.Frames.Count:N0}{outsideTrim}";
     }
 
     private static string FormatTime(double secs)

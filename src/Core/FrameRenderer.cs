@@ -170,13 +170,13 @@ public static class FrameRenderer
         }
 
         // Covers a scaled result that is a pixel short of copyW/copyH.
-        int copyable = Math.Min(copyW, scaled.PixelWidth), copyableH = Math.Min(copyH, scaled.PixelHeight);
-        if (copyable <= 0 || copyableH <= 0)
+        int copyableW = Math.Min(copyW, scaled.PixelWidth), copyableH = Math.Min(copyH, scaled.PixelHeight);
+        if (copyableW <= 0 || copyableH <= 0)
         {
             return;
         }
 
-        CopyInto(scaled, new Int32Rect(0, 0, copyable, copyableH), buffer, W, H, dstX, dstY);
+        CopyInto(scaled, new Int32Rect(0, 0, copyableW, copyableH), buffer, W, H, dstX, dstY);
     }
 
     /// <summary>Single-frame render to a frozen BitmapSource (focused preview, 100% crop).</summary>

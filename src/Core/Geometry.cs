@@ -64,11 +64,11 @@ public static class Geometry
             h = w / aspect;
         }
 
-        double long_ = Math.Max(w, h);
+        double longEdge = Math.Max(w, h);
         // E.g. 16:9 at 2400: w is about 4266.7, k = 0.9, giving 3840x2160.
-        if (long_ > MaxLongEdge)
+        if (longEdge > MaxLongEdge)
         {
-            double k = MaxLongEdge / long_;
+            double k = MaxLongEdge / longEdge;
             w *= k;
             h *= k;
         }

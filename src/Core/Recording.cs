@@ -67,8 +67,8 @@ public sealed class Recording : INotifyPropertyChanged
             try
             {
                 // Shared read, so the recorder can keep the file open and go on writing it.
-                using var doc2 = JsonDocument.Parse(ReadShared(meta));
-                var root = doc2.RootElement;
+                using var json = JsonDocument.Parse(ReadShared(meta));
+                var root = json.RootElement;
                 if (root.TryGetProperty("app", out var a) && a.GetString() == "TimelapseRecorder")
                 {
                     app = true;

@@ -38,10 +38,10 @@ public static class RecordingLibrary
         for (int i = 0; i < fresh.Count; i++)
         {
             // The existing instance is reloaded and kept, and the fresh duplicate is discarded.
-            if (existing.TryGetValue(fresh[i].FolderPath, out var ex))
+            if (existing.TryGetValue(fresh[i].FolderPath, out var known))
             {
-                ex.Reload();
-                int from = target.IndexOf(ex);
+                known.Reload();
+                int from = target.IndexOf(known);
                 // Positions before i already match the fresh order, so moving into i fixes one
                 // slot per step.
                 if (from != i && from >= 0 && i < target.Count) target.Move(from, i);
