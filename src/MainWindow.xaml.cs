@@ -35,7 +35,7 @@ public partial class MainWindow : Window
     /// that is still rendering share one render. The bitmaps are sized by PreviewLayout, so the
     /// whole cache is replaced whenever the layout changes.
     /// </summary>
-    private Dictionary<int, Task<BitmapSource>> _cache = [];
+    private Dictionary<int, Task<BitmapSource?>> _cache = [];
     private bool _showBusy;
     /// <summary>
     /// Render results are checked against this number so that a bitmap started under an old layout

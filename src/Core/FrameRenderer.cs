@@ -19,7 +19,7 @@ public static class FrameRenderer
     // Latched once the fast path has failed; from then on every frame takes the safe path.
     private static volatile bool _fastPathBroken;
 
-    /// <summary><paramref name="buffer"/> is output.W*output.H*4 bytes of caller-owned Bgr32 scan.</summary>
+    /// <summary><paramref name="buffer"/> is l.OutW*l.OutH*4 bytes of caller-owned Bgr32 scan.</summary>
     public static void RenderInto(byte[] buffer, FrameLayout l, string path)
     {
         // This is only a lower bound: a larger buffer is accepted, and only its first OutW*OutH*4
